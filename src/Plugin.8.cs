@@ -14,11 +14,6 @@ using Jotunn.Extensions;
 
 namespace MelbeVik
 {
-    [BepInPlugin("teldalio.pumpkin", "MelbeVik", "0.3.28")]
-    [BepInDependency(Jotunn.Main.ModGuid, "2.30.2")]
-    [BepInDependency("advize.PlantEasily", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("advize.PlantEverything", BepInDependency.DependencyFlags.SoftDependency)]
-    [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
     public sealed partial class Plugin : BaseUnityPlugin
     {
         [HarmonyPatch(typeof(ZoneSystem), "SpawnLocation")]
@@ -143,15 +138,6 @@ namespace MelbeVik
                 catch (Exception ex) { Plugin.Instance.Note("Plant Easily replant bridge failed; normal planting remains native: " + ex.Message); }
             }
         }
-    }
-
-    public static class CropPolicy
-    {
-        public const string Seed = "MelbeVik_Seeds", Fruit = "MelbeVik_Pumpkin";
-        public const string FruitPlant = "MelbeVik_FruitPlant", SeedPlant = "MelbeVik_SeedPlant";
-        public const string FruitPickable = "MelbeVik_FruitHarvest", SeedPickable = "MelbeVik_SeedHarvest";
-        public static bool OwnPlant(string n) { return n == FruitPlant || n == SeedPlant; }
-        public static string PlantForHarvest(string n) { return n == FruitPickable ? FruitPlant : n == SeedPickable ? SeedPlant : null; }
     }
 
     public sealed class SE_KabochaFocus : StatusEffect

@@ -152,6 +152,41 @@ internal sealed class BiomeCampPending : MonoBehaviour
         Destroy(this);
     }
 }
+/// <summary>
+/// Same polling as SwampTowerVinePending for a location marker; each subclass names its marker and how
+/// the owner resolves it.
+/// </summary>
+internal abstract class LocationPending : MonoBehaviour
+{
+    protected abstract string Marker { get; }
+    protected abstract void Resolve(LocationProxy proxy, ZNetView view);
+    protected void Start()
+    {
+        InvokeRepeating(nameof(TryResolve), 1f, 1f);
+    }
+    protected void TryResolve()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (!view || !view.IsValid() || view.GetZDO().GetInt(Marker, 0) != 1)
+        {
+            Destroy(this);
+            return;
+        }
+        if (!view.IsOwner() || !Plugin.Instance || !Plugin.Instance.Ready) return;
+        Resolve(GetComponent<LocationProxy>(), view);
+        Destroy(this);
+    }
+}
+internal sealed class LandmarkProducePending : LocationPending
+{
+    protected override string Marker => Plugin.LandmarkProduceMarker;
+    protected override void Resolve(LocationProxy proxy, ZNetView view) => Plugin.Instance.ResolveLandmarkProduce(proxy, view);
+}
+internal sealed class WinterTowerPending : LocationPending
+{
+    protected override string Marker => Plugin.WinterTowerMarker;
+    protected override void Resolve(LocationProxy proxy, ZNetView view) => Plugin.Instance.ResolveWinterTower(proxy, view);
+}
 public sealed class LatteMotes : MonoBehaviour
 {
     public const int Count = 9;

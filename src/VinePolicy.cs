@@ -1,5 +1,9 @@
 using System;
 using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 namespace MelbeVik
 {
@@ -140,6 +144,10 @@ public sealed class GourdVine : MonoBehaviour, Hoverable
                     ? Math.Max(1f, spawnDuration * Plugin.Instance.ExtraVineFraction)
                     : Plugin.Instance.ExtraVineTime(Variety));
                 zdo.Set(LastKey, now);
+                // Only a regular pumpkin vine that has just grown from its plant rolls, once: 2 is a
+                // giant centre fruit, 1 a normal one.
+                if (spawnDuration > 0f && Utils.GetPrefabName(gameObject) == VinePolicy.PumpkinRoot)
+                    zdo.Set("sgg_giant_pumpkin_v1", UnityEngine.Random.Range(0, 1000) < Plugin.Instance.GiantPumpkinsPerThousand.Value ? 2 : 1);
                 zdo.Set(Init, true);
             }
             // Backfill existing visual state; do not advance pick readiness.
@@ -352,6 +360,63 @@ public sealed class GourdVine : MonoBehaviour, Hoverable
     {
         return GetHoverName() + "\n" + (Complete ? "Harvest finished" : Stage + " / " + Capacity + " fruit ripened"
             + (Stage < Capacity ? "\nMore fruit needs time and clear growing space" : ""));
+    }
+}
+/// <summary>
+/// The pick target of one fruit slot. GourdVine enables its collider only while the fruit is ripe and
+/// unpicked.
+/// </summary>
+public sealed class VineFruit : MonoBehaviour, Interactable, Hoverable
+{
+    public GourdVine Root;
+    public int Slot;
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        return !hold && Root && Root.RequestPick(user as Player, Slot);
+    }
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+    public string GetHoverText() { return Root ? Root.GetHoverText() : ""; }
+    public string GetHoverName() { return Root ? Root.GetHoverName() : ""; }
+}
+/// <summary>
+/// Growth time and radius of the vine plant that is growing into its root right now; zero outside
+/// that step, so vines loaded from a save fall back to the variety's values.
+/// </summary>
+[HarmonyPatch(typeof(Plant), "Grow")]
+public static class VineSpawnContext
+{
+    [ThreadStatic] public static float Duration, Radius;
+
+    private static void Prefix(Plant __instance, out float[] __state)
+    {
+        __state = new[] { Duration, Radius };
+        if (!VinePolicy.OwnPlant(Utils.GetPrefabName(__instance.gameObject))) return;
+        Duration = __instance.GetGrowTime();
+        Radius = __instance.m_growRadius;
+    }
+    private static void Finalizer(float[] __state)
+    {
+        Duration = __state[0];
+        Radius = __state[1];
+    }
+}
+/// <summary>
+/// Replants a finished vine in place when Plant Easily is loaded with ReplantOnHarvest on. The new vine
+/// plant costs its usual seed from the picker.
+/// </summary>
+public static class VinePlantEasily
+{
+    public static void TryReplant(Player p, GourdVine vine)
+    {
+        if (!p || !vine || !Chainloader.PluginInfos.TryGetValue("advize.PlantEasily", out PluginInfo info)
+            || !info.Instance.Config.TryGetEntry(new ConfigDefinition("Harvesting", "ReplantOnHarvest"), out ConfigEntry<bool> replant)
+            || !replant.Value) return;
+        GameObject plant = ZNetScene.instance.GetPrefab(VinePolicy.Plant(vine.Variety));
+        Piece piece = plant ? plant.GetComponent<Piece>() : null;
+        if (!piece || !p.HaveRequirements(piece, Player.RequirementMode.CanBuild)) return;
+        p.ConsumeResources(piece.m_resources, 0);
+        UnityEngine.Object.Instantiate(plant, vine.transform.position, vine.transform.rotation).GetComponent<Piece>().SetCreator(p.GetPlayerID());
     }
 }
 }
