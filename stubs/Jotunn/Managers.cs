@@ -77,7 +77,8 @@ namespace Jotunn.Managers
 
         private static void Register(ZNetScene scene, GameObject prefab)
         {
-            if (!scene.m_prefabs.Contains(prefab)) scene.m_prefabs.Add(prefab);
+            var list = prefab.GetComponent<ZNetView>() ? scene.m_prefabs : scene.m_nonNetViewPrefabs;
+            if (!list.Contains(prefab)) list.Add(prefab);
             scene.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
         }
     }
