@@ -209,7 +209,8 @@ public class ZoneSystem : MonoBehaviour
     public float GetGroundHeight(Vector3 p) => Heightmap.GetHeight(p, out float h) ? h : p.y;
 
     // World generation places a location: its networked objects become objects of their own (Full/Ghost), then a
-    // LocationProxy records the location and seed on its ZDO and spawns the rest of the location as its instance.
+    // LocationProxy records the location and seed on its ZDO and spawns the rest of the location as its instance
+    // (not for Ghost: a ghost proxy is only recorded; the caller removes the ghost objects, a later load spawns it).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode, bool cheated)
     {
@@ -230,7 +231,7 @@ public class ZoneSystem : MonoBehaviour
         GameObject proxyObject = Instantiate(m_locationProxyPrefab, pos, rot);
         var proxy = proxyObject.GetComponent<LocationProxy>();
         proxy.SetLocation(location.m_prefabName, seed, false);
-        proxy.SpawnLocation();
+        if (mode != SpawnMode.Ghost) proxy.SpawnLocation();
         return proxyObject;
     }
 
