@@ -186,7 +186,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 		if (zdo.GetInt(BlackberryTowerMarker, 0) != 1 || zdo.GetInt(ZDOVars.s_location, 0) != "MountainWell1".GetStableHashCode()) return;
 		// Marked 2 before placement, so a failed or throwing attempt is never retried.
 		zdo.Set(BlackberryTowerMarker, 2);
-		if (!blackberryTowers.Value || !blackberryBush) return;
+		if (!blackberryTowers.Value || !wildBlackberryBush) return;
 		// The shared Unity random state is restored afterwards, even on exception, so spawning
 		// here does not shift what other code draws.
 		var saved = UnityEngine.Random.state;
@@ -196,7 +196,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 			// changes placement for every seed.
 			var random = new System.Random(zdo.GetInt(ZDOVars.s_seed, 0) ^ 1111839281);
 			if (TryBlackberryPosition(proxy.transform.position, proxy.transform.rotation, random.Next(8), out var position))
-				Instantiate(blackberryBush, position, Quaternion.Euler(0, random.Next(360), 0));
+				Instantiate(wildBlackberryBush, position, Quaternion.Euler(0, random.Next(360), 0));
 		}
 		catch (Exception ex) { Logger.LogWarning("Blackberry tower placement skipped: " + ex.Message); }
 		finally { UnityEngine.Random.state = saved; }

@@ -489,7 +489,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 ___m_inventory == null ||
                 Utils.GetPrefabName(__instance.gameObject) != "TreasureChest_swamp") return;
             ZDO zdo = ___m_nview.GetZDO();
-            if (zdo == null || zdo.GetBool(ZDOVars.s_addedDefaultItems, false) ||
+            if (zdo == null ||
                 zdo.GetBool(Marker, false)) return;
             zdo.Set(Marker, true);
 

@@ -328,7 +328,7 @@ public sealed class LatteMotes : MonoBehaviour
             // Grows over the first 0.12 s and shrinks from 55% of its lifetime on, so its size is
             // zero when it resets and it never pops.
             float scale = Mathf.SmoothStep(0f, 1f, age / 0.12f)
-                * (1f - Mathf.SmoothStep(0.55f, 1f, normalized));
+                * Mathf.SmoothStep(1f, 0f, (normalized - 0.55f) / 0.45f);
             t.localScale = Vector3.one * (sizes[i] * scale);
         }
     }

@@ -291,17 +291,14 @@ public class Container : MonoBehaviour, Hoverable
         m_loading = true;
         m_inventory.Load(m_nview.GetZDO().GetString(ZDOVars.s_items));
         m_loading = false;
-        if (m_nview.IsOwner() && !m_nview.GetZDO().GetBool(ZDOVars.s_addedDefaultItems))
-        {
-            AddDefaultItems();
-            m_nview.GetZDO().Set(ZDOVars.s_addedDefaultItems, true);
-        }
+        if (m_nview.IsOwner() && !m_nview.GetZDO().GetBool(ZDOVars.s_addedDefaultItems)) AddDefaultItems();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddDefaultItems()
     {
         foreach (GameObject item in m_defaultItems.GetDropList()) m_inventory.AddItem(item, 1);
+        m_nview.GetZDO().Set(ZDOVars.s_addedDefaultItems, true);
     }
 
     private void Save()
