@@ -61,17 +61,17 @@ namespace MelbeVik
             [HarmonyPriority(Priority.Last)]
             private static void Postfix(LocationProxy __instance, string location, ZNetView ___m_nview, GameObject ___m_instance)
             {
-                Plugin module = Instance;
+                Plugin plugin = Instance;
                 // Acts only inside the SpawnLocation call that tagged this exact location name,
                 // and only on the server while it owns the proxy.
-                if (landmarkGeneration == null || landmarkGeneration != location || !module || !module.Ready || !ZNet.instance || !ZNet.instance.IsServer() || !___m_nview || !___m_nview.IsValid() || !___m_nview.IsOwner()) return;
+                if (landmarkGeneration == null || landmarkGeneration != location || !plugin || !plugin.Ready || !ZNet.instance || !ZNet.instance.IsServer() || !___m_nview || !___m_nview.IsValid() || !___m_nview.IsOwner()) return;
                 ZDO zdo = ___m_nview.GetZDO();
                 // The marker is set before resolving, so each location ZDO is populated at most
                 // once. The marker is set even when no instance exists yet, so the load postfix
                 // can resolve it later.
                 if (zdo.GetInt(LandmarkProduceMarker) != 0) return;
                 zdo.Set(LandmarkProduceMarker, 1);
-                if (___m_instance) module.ResolveLandmarkProduce(__instance, ___m_nview);
+                if (___m_instance) plugin.ResolveLandmarkProduce(__instance, ___m_nview);
             }
         }
 

@@ -36,8 +36,8 @@ namespace MelbeVik
                 t = new Texture2D(2, 2, TextureFormat.RGBA32, true);
                 // Loaded through reflection so no compile-time reference to the image module is
                 // needed. LoadImage's false keeps the pixels readable.
-                Type ima = Type.GetType("UnityEngine.ImageConversion, UnityEngine.ImageConversionModule", true);
-                MethodInfo load = ima.GetMethod("LoadImage", new[] { typeof(Texture2D), typeof(byte[]), typeof(bool) });
+                Type imageConversion = Type.GetType("UnityEngine.ImageConversion, UnityEngine.ImageConversionModule", true);
+                MethodInfo load = imageConversion.GetMethod("LoadImage", new[] { typeof(Texture2D), typeof(byte[]), typeof(bool) });
                 if (load == null || !(bool)load.Invoke(null, new object[] { t, b, false })) throw new InvalidDataException(name);
                 t.name = name;
                 t.filterMode = FilterMode.Point;
@@ -74,24 +74,24 @@ namespace MelbeVik
                     int nameLength = r.ReadInt32();
                     if (nameLength < 1 || nameLength > 256) throw new InvalidDataException("Texture name");
                     string texture = Encoding.UTF8.GetString(r.ReadBytes(nameLength));
-                    int nr = r.ReadInt32(), nt = r.ReadInt32();
+                    int vertexCount = r.ReadInt32(), indexCount = r.ReadInt32();
                     // Vertices stay at or below 65000 so they fit Unity's default 16-bit index
                     // format. The index count must be a whole number of triangles.
-                    if (nr < 3 || nr > 65000 || nt < 3 || nt > 100000 || nt % 3 != 0) throw new InvalidDataException("Mesh budget");
-                    Vector3[] vertices = new Vector3[nr], normals = new Vector3[nr];
-                    Vector2[] uvs = new Vector2[nr];
-                    for (int i = 0; i < nr; i++)
+                    if (vertexCount < 3 || vertexCount > 65000 || indexCount < 3 || indexCount > 100000 || indexCount % 3 != 0) throw new InvalidDataException("Mesh budget");
+                    Vector3[] vertices = new Vector3[vertexCount], normals = new Vector3[vertexCount];
+                    Vector2[] uvs = new Vector2[vertexCount];
+                    for (int i = 0; i < vertexCount; i++)
                     {
                         vertices[i] = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                         normals[i] = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                         uvs[i] = new Vector2(r.ReadSingle(), r.ReadSingle());
                     }
-                    int[] triangles = new int[nt];
-                    for (int v = 0; v < nt; v++)
+                    int[] triangles = new int[indexCount];
+                    for (int v = 0; v < indexCount; v++)
                     {
                         triangles[v] = r.ReadInt32();
                         // Every index must point inside this group's vertices.
-                        if (triangles[v] < 0 || triangles[v] >= nr) throw new InvalidDataException("Mesh index");
+                        if (triangles[v] < 0 || triangles[v] >= vertexCount) throw new InvalidDataException("Mesh index");
                     }
 
                     Mesh mesh = new Mesh

@@ -353,6 +353,6 @@ public sealed partial class Plugin : BaseUnityPlugin
 	private void BindSwampTowerVines()
 	{
 		swampTowerVinesEnabled = Entry("Acquisition", "SwampTowerVines", true, "Legacy setting, retained for compatibility; new towers use mature pumpkins, and saved vines still load.");
-		swampTowerVineChance = Entry("Acquisition", "SwampTowerVineChance", ElderShallowMax, "Legacy chance for the retired naturally growing swamp tower vine route.", new AcceptableValueRange<float>(0f, 1f));
+		swampTowerVineChance = Entry("Acquisition", "SwampTowerVineChance", .6f, "Legacy chance for the retired naturally growing swamp tower vine route.", new AcceptableValueRange<float>(0f, 1f));
 	}
 }

@@ -19,7 +19,7 @@ namespace MelbeVik
         {
             towerSeedsEnabled = Entry("Acquisition", "SwampTowerSeeds", true,
                 "Seeds can appear once in newly generated verified Swamp ruined-tower chests. Existing chests are never refilled.");
-            towerSeedChance = Entry("Acquisition", "SwampTowerSeedChance", ElderShallowMax,
+            towerSeedChance = Entry("Acquisition", "SwampTowerSeedChance", .6f,
                 "Independent chance per eligible fresh tower chest, without replacing native loot.",
                 new AcceptableValueRange<float>(0f, 1f));
             towerSeedMinimum = Entry("Acquisition", "SwampTowerSeedsMinimum", 1, "Minimum starter seeds when selected.",

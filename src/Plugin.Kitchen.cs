@@ -95,8 +95,8 @@ namespace MelbeVik
                 if (!col.isTrigger) UnityEngine.Object.DestroyImmediate(col);
             // The new capsule is not marked as a trigger, so it becomes the piece's only solid
             // collider; a center of 0.19 with height 0.38 puts its bottom at the pivot.
-            CapsuleCollider trigger = lantern.AddComponent<CapsuleCollider>();
-            trigger.radius = 0.24f; trigger.height = 0.38f; trigger.center = Vector3.up * 0.19f;
+            CapsuleCollider capsule = lantern.AddComponent<CapsuleCollider>();
+            capsule.radius = 0.24f; capsule.height = 0.38f; capsule.center = Vector3.up * 0.19f;
             Piece piece = lantern.GetComponent<Piece>();
             piece.m_enabled = true; piece.m_name = "Pumpkin lantern"; piece.m_description = "A carved pumpkin candle lantern. Add resin after placement; dismantling returns the carved pumpkin and discards fuel.";
             piece.m_icon = OriginalArt.Icon("CarvedLanternIcon");
@@ -203,15 +203,15 @@ namespace MelbeVik
             latte = CreateItem(LatteId, "CarrotSeeds", "Pumpkin spice latte", "A warm orange glow and 25% slower existing Rested drain for 10 minutes.", "PumpkinSpiceLatte", "PumpkinSpiceLatteIcon", 0.5f);
             latte.transform.Find("attach").gameObject.AddComponent<LatteMotes>();
             // Display glow kept as a child of the attach bone.
-            GameObject glo = new GameObject("MelbeVik_LatteDisplayGlow");
+            GameObject glow = new GameObject("MelbeVik_LatteDisplayGlow");
             // Passing false keeps the local offset relative to the attach child rather than world
             // space.
-            glo.transform.SetParent(latte.transform.Find("attach"), false);
-            glo.transform.localPosition = Vector3.up * 0.16f;
-            Light gl = glo.AddComponent<Light>();
-            gl.type = LightType.Point;
-            gl.color = new Color(1f, 0.5f, 0.06f);
-            gl.intensity = 1.82f; gl.range = 3.2f; gl.shadows = LightShadows.None;
+            glow.transform.SetParent(latte.transform.Find("attach"), false);
+            glow.transform.localPosition = Vector3.up * 0.16f;
+            Light light = glow.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.color = new Color(1f, 0.5f, 0.06f);
+            light.intensity = 1.82f; light.range = 3.2f; light.shadows = LightShadows.None;
             latte.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 10;
             latteRecipe = AddKitchenRecipe(latteBase, "piece_MeadCauldron", "MelbeVik_Pumpkin", "Honey", "SpiceMountains", "FragrantBundle");
             // Overwrites the default amounts in ingredient order: 2 pumpkins, 10 honey, and 1 each

@@ -267,19 +267,19 @@ namespace MelbeVik
         private static IEnumerable<Vector3> ShallowElderSites(Vector3 center, Quaternion rotation, System.Random random)
         {
             var available = new List<Vector3>(24 * ElderShallowRings.Length);
-            int startRing = random.Next(24);
+            int startSpoke = random.Next(24);
             int direction = random.Next(2) == 0 ? 1 : -1;
             float sea = ZoneSystem.instance.m_waterLevel;
             for (int order = 0; order < 24; order++)
             {
                 // Adding 24 keeps the index non-negative when walking backwards, because C# %
                 // keeps the sign of a negative operand.
-                int ring = (startRing + direction * order + 24) % 24;
+                int spoke = (startSpoke + direction * order + 24) % 24;
                 for (int band = 0; band < ElderShallowRings.Length; band++)
                 {
                     // There are 24 directions, 15° apart. Odd bands are shifted by half a step,
                     // 7.5°, so neighbouring rings don't line up.
-                    float a = (ring + (band % 2) * .5f) * Mathf.PI * 2f / 24f;
+                    float a = (spoke + (band % 2) * .5f) * Mathf.PI * 2f / 24f;
                     float radius = ElderShallowRings[band];
                     if (TryShallowElderGround(center + rotation * new Vector3(Mathf.Cos(a) * radius, 0, Mathf.Sin(a) * radius), sea, out var site))
                         available.Add(site);
@@ -365,10 +365,10 @@ namespace MelbeVik
                     if (!IsAuthoredStone(piece, anchor.Prefab, nativePivot) || hit.normal.y < .9f || hit.point.y <= waterLevel + .14f) continue;
                     var soil = Heightmap.FindHeightmap(hit.point);
                     if (!soil || (soil.GetBiome(hit.point) & biome) == 0) continue;
-                    var get = hit.point + Vector3.up * .022f;
-                    if (UnityEngine.Physics.CheckCapsule(get + Vector3.up * .47f, get + Vector3.up * .7f, .38f, obstacles, QueryTriggerInteraction.Ignore)) continue;
-                    if (!TryStoneApproach(get, waterLevel, world, obstacles, out stand)) continue;
-                    result = get; supporting = piece; return true;
+                    var site = hit.point + Vector3.up * .022f;
+                    if (UnityEngine.Physics.CheckCapsule(site + Vector3.up * .47f, site + Vector3.up * .7f, .38f, obstacles, QueryTriggerInteraction.Ignore)) continue;
+                    if (!TryStoneApproach(site, waterLevel, world, obstacles, out stand)) continue;
+                    result = site; supporting = piece; return true;
                 }
             }
             return false;

@@ -240,7 +240,7 @@ namespace MelbeVik
         void BindBiomeCamp()
         {
             biomeCampEnabled=Entry("Biome Squash Acquisition","NewCampSquash",true,"Chance for one non-respawning leafy squash on clear ground at newly generated occupied Fuling/Dvergr camps. Existing explored locations are never refilled. Blocked sites may yield no squash.");
-            biomeCampChance=Entry("Biome Squash Acquisition","NewCampSquashChance",ElderShallowMax,"Independent chance per eligible new camp to attempt one existing harvestable wild squash. No duplicate plant or respawn; blocked ground can still reject placement.",new AcceptableValueRange<float>(0,1));
+            biomeCampChance=Entry("Biome Squash Acquisition","NewCampSquashChance",0.6f,"Independent chance per eligible new camp to attempt one existing harvestable wild squash. No duplicate plant or respawn; blocked ground can still reject placement.",new AcceptableValueRange<float>(0,1));
             BindBiomeChestSeeds();
         }
         internal bool SelectBiomeCamp(string location,int seed)

@@ -76,12 +76,12 @@ public sealed partial class Plugin : BaseUnityPlugin
         private static bool Prefix(GourdVine __instance, int count, ref bool __result)
         {
             if (Utils.GetPrefabName(__instance.gameObject) != SwampTowerVineRootId) return true;
-            // Required clearance is the stored or default radius, times ElderBushSeparation for
+            // Required clearance is the stored or default radius, times 1.65 for
             // two slots or 2.15 otherwise, times the larger horizontal scale. For example, radius
             // 1 with three slots at scale 1.2 gives 1 × 2.15 × 1.2 = 2.58.
             float radius = (__instance.Valid
                 ? __instance.View.GetZDO().GetFloat("sgg_vine_radius", Instance.VineRadius(0))
-                : Instance.VineRadius(0)) * (count == 2 ? ElderBushSeparation : 2.15f) *
+                : Instance.VineRadius(0)) * (count == 2 ? 1.65f : 2.15f) *
                 Math.Max(__instance.transform.lossyScale.x, __instance.transform.lossyScale.z);
             __result = NaturalSwampVineGround(__instance.transform.position) &&
                 NaturalSwampVineClear(__instance.transform.position, radius, __instance.transform);
