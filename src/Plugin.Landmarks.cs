@@ -315,7 +315,7 @@ namespace MelbeVik
             if (!UnityEngine.Physics.Raycast(probe, Vector3.down, out var terrain, 1.35f, LayerMask.GetMask("terrain"), QueryTriggerInteraction.Ignore) ||
                 !ElderShallowDepth(water - terrain.point.y) || terrain.normal.y < .7f) return false;
             var soil = Heightmap.FindHeightmap(terrain.point);
-            if (!soil || ((int)soil.GetBiome(terrain.point) & (int)Heightmap.Biome.Swamp) == 0) return false;
+            if (!soil || (soil.GetBiome(terrain.point) & Heightmap.Biome.Swamp) == 0) return false;
             var center = terrain.point + Vector3.up * .025f;
             int blockers = LayerMask.GetMask("piece", "static_solid", "Default", "Default_small");
             // The capsule's lowest point sits 0.04 m above the site, so the ground itself never

@@ -48,7 +48,7 @@ namespace MelbeVik
             &&(mode==ZoneSystem.SpawnMode.Full||mode==ZoneSystem.SpawnMode.Ghost);
         internal bool SelectSwampTowerVine(string location,int seed)
             =>swampTowerVinesEnabled.Value&&VerifiedSwampTowerLocations.Contains(location)
-            &&new System.Random(seed^location.GetStableHashCode()^1398036017).NextDouble()<(double)swampTowerVineChance.Value;
+            &&new System.Random(seed^location.GetStableHashCode()^1398036017).NextDouble()<swampTowerVineChance.Value;
         internal void ResolveSwampTowerVine(LocationProxy proxy,ZNetView view)
         {
             // Only the owner writes the marker and spawns, so two clients loading the same site
@@ -245,7 +245,7 @@ namespace MelbeVik
         }
         internal bool SelectBiomeCamp(string location,int seed)
             =>biomeCampEnabled.Value&&CampVariety(location)!=0
-            &&new System.Random(seed^location.GetStableHashCode()^1129532471).NextDouble()<(double)biomeCampChance.Value;
+            &&new System.Random(seed^location.GetStableHashCode()^1129532471).NextDouble()<biomeCampChance.Value;
         /// <summary>
         /// 2 marks a Crookneck camp, 3 a Honeynut camp and 0 any other location.
         /// TryBiomeCampPosition requires Plains for 2 and Mistlands for 3.
@@ -309,7 +309,7 @@ namespace MelbeVik
             // Next's upper bound is exclusive, hence +1. A maximum below the minimum is raised to
             // it, so minimum 3 and maximum 1 always give 3. Chance 0 always yields 0 and chance 1
             // always succeeds.
-            return rng.NextDouble()>=(double)biomeChestChance.Value?0:rng.Next(biomeChestMinimum.Value,Math.Max(biomeChestMinimum.Value,biomeChestMaximum.Value)+1);
+            return rng.NextDouble()>=biomeChestChance.Value?0:rng.Next(biomeChestMinimum.Value,Math.Max(biomeChestMinimum.Value,biomeChestMaximum.Value)+1);
         }
 
         void RegisterFruitStands()

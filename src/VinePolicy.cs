@@ -176,7 +176,7 @@ public sealed class GourdVine : MonoBehaviour, Hoverable
                 // Leftover time carries over, so a long gap can ripen several fruit at once. With
                 // 600 s stages, stage 1 of 3 and 1500 s stored, the vine reaches stage 3 with 300
                 // s left.
-                while ((Stage < Capacity && part >= StageDuration && HasRoom(Stage + 1)))
+                while (Stage < Capacity && part >= StageDuration && HasRoom(Stage + 1))
                 {
                     part -= StageDuration;
                     zdo.Set(StageKey, Stage + 1);
@@ -325,7 +325,7 @@ public sealed class GourdVine : MonoBehaviour, Hoverable
             remaining -= count;
             GameObject drop = UnityEngine.Object.Instantiate(Output,
                 p + new Vector3(UnityEngine.Random.Range(-.2f, .2f), 0, UnityEngine.Random.Range(-.2f, .2f)),
-                Quaternion.Euler(0, (float)UnityEngine.Random.Range(0, 360), 0));
+                Quaternion.Euler(0, UnityEngine.Random.Range(0, 360), 0));
             ItemDrop comp = drop.GetComponent<ItemDrop>();
             comp.SetStack(count);
             ItemDrop.OnCreateNew(comp);
