@@ -317,7 +317,7 @@ namespace MelbeVik
             lastDamage = now;
             HitData hit = new HitData { m_point = other.ClosestPoint(transform.position + Vector3.up * 0.75f), m_dir = (p.transform.position - transform.position).normalized, m_blockable = false, m_dodgeable = true };
             hit.m_damage.m_pierce = Plugin.Instance.BlackberryDamage;
-            hit.m_damage.m_frost = 6f;
+            hit.m_damage.m_frost = Plugin.BlackberryThornFrost;
             p.Damage(hit);
         }
     }
@@ -333,7 +333,7 @@ namespace MelbeVik
             ZNetView view = GetComponent<ZNetView>();
             // A missing or invalid view, or a missing marker, removes the component without
             // resolving.
-            if (!view || !view.IsValid() || view.GetZDO().GetInt("sgg_blackberry_tower_v1") != 1) { Destroy(this); return; }
+            if (!view || !view.IsValid() || view.GetZDO().GetInt(Plugin.BlackberryTowerMarker) != 1) { Destroy(this); return; }
             if (!view.IsOwner() || !Plugin.Instance || !Plugin.Instance.Ready) return;
             Plugin.Instance.ResolveBlackberryTower(GetComponent<LocationProxy>(), view);
             Destroy(this);

@@ -78,7 +78,7 @@ internal sealed class SwampTowerVinePending : MonoBehaviour
     {
         ZNetView view = GetComponent<ZNetView>();
         if (!view || !view.IsValid()
-            || view.GetZDO().GetInt("sgg_swamp_tower_vine_v1", 0) != 1)
+            || view.GetZDO().GetInt(Plugin.SwampTowerVineMarker, 0) != 1)
         {
             UnityEngine.Object.Destroy(this);
             return;
@@ -142,7 +142,7 @@ internal sealed class BiomeCampPending : MonoBehaviour
     {
         ZNetView view = GetComponent<ZNetView>();
         if (!view || !view.IsValid()
-            || view.GetZDO().GetInt("sgg_biome_squash_camp_v1", 0) != 1)
+            || view.GetZDO().GetInt(Plugin.BiomeCampMarker, 0) != 1)
         {
             Destroy(this);
             return;

@@ -284,8 +284,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 	}
 	private void RegisterElderBerries()
 	{
-		// 66 and 30 are repeated in the poison tooltip and its ttl; keep all three in step.
-		elderBerry = CreateItem(ElderBerryId, "CarrotSeeds", "Elder Berries", string.Format("Glossy red berries from shallow water around sunken Swamp wells. POISONOUS RAW: {0:0} poison damage over {1:0} seconds before normal damage modifiers. No healing from this berry until the poison wears off. Cook into jam for safe eating.", 66f, 30f), "ElderBerryItem", "ElderBerryIcon", .1f);
+		elderBerry = CreateItem(ElderBerryId, "CarrotSeeds", "Elder Berries", string.Format("Glossy red berries from shallow water around sunken Swamp wells. POISONOUS RAW: {0:0} poison damage over {1:0} seconds before normal damage modifiers. No healing from this berry until the poison wears off. Cook into jam for safe eating.", SE_ElderBerryPoison.BaseDamage, SE_ElderBerryPoison.Duration), "ElderBerryItem", "ElderBerryIcon", .1f);
 		var fd = elderBerry.GetComponent<ItemDrop>().m_itemData.m_shared; var blue = Native("Blueberries").GetComponent<ItemDrop>().m_itemData.m_shared;
 		fd.m_itemType = ItemDrop.ItemData.ItemType.Consumable; fd.m_maxStackSize = 50; fd.m_food = elderHealth.Value; fd.m_foodStamina = elderStamina.Value; fd.m_foodEitr = 0f;
 		fd.m_foodBurnTime = 600f; fd.m_foodRegen = 1f; fd.m_foodEatAnimTime = blue.m_foodEatAnimTime;
@@ -342,9 +341,9 @@ public sealed partial class Plugin : BaseUnityPlugin
 	private void RegisterElderPoison()
 	{
 		elderPoison = ScriptableObject.CreateInstance<SE_ElderBerryPoison>();
-		elderPoison.name = "MelbeVik_RawBerryPoison"; elderPoison.m_name = "Raw berry poisoning"; elderPoison.m_category = "MelbeVikRawBerryPoison";
-		elderPoison.m_icon = OriginalArt.Icon("ElderBerryIcon"); elderPoison.m_ttl = 30f; elderPoison.m_flashIcon = true;
-		elderPoison.m_tooltip = string.Format("Raw elder berries deal {0:0} poison damage over {1:0} seconds before resistance, armor and world modifiers. This berry provides no healing until the poison wears off. Does not stack.", 66f, 30f);
+		elderPoison.name = SE_ElderBerryPoison.EffectId; elderPoison.m_name = "Raw berry poisoning"; elderPoison.m_category = "MelbeVikRawBerryPoison";
+		elderPoison.m_icon = OriginalArt.Icon("ElderBerryIcon"); elderPoison.m_ttl = SE_ElderBerryPoison.Duration; elderPoison.m_flashIcon = true;
+		elderPoison.m_tooltip = string.Format("Raw elder berries deal {0:0} poison damage over {1:0} seconds before resistance, armor and world modifiers. This berry provides no healing until the poison wears off. Does not stack.", SE_ElderBerryPoison.BaseDamage, SE_ElderBerryPoison.Duration);
 		// Without ObjectDB the poison gets no start or stop effects.
 		var stock = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectPoison) : null;
 		if (stock) { elderPoison.m_startEffects = stock.m_startEffects; elderPoison.m_stopEffects = stock.m_stopEffects; }

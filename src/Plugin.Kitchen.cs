@@ -261,7 +261,7 @@ namespace MelbeVik
             int[] amounts = { 2, 10, 5 };
             for (int i = 0; i < amounts.Length; i++) archerRecipe.m_resources[i].m_amount = amounts[i];
             SE_KabochaFocus status = ScriptableObject.CreateInstance<SE_KabochaFocus>();
-            status.name = "MelbeVik_KabochaFocus"; status.m_name = "Battle rhythm"; status.m_category = "MelbeVikArcherMead";
+            status.name = SE_KabochaFocus.EffectId; status.m_name = "Battle rhythm"; status.m_category = "MelbeVikArcherMead";
             status.m_icon = OriginalArt.Icon("BattleRhythmBottleIcon"); status.m_ttl = BiomeMeadSeconds;
             status.m_tooltip = MeadEffectText(status,
                 "Speeds up attacks and spellcasting. Applies to crossbow reloads queued while active.",

@@ -96,14 +96,14 @@ namespace MelbeVik
         /// example, 0.5 becomes 0.725 and 0.7 becomes 1.0. A result of zero means no draw has
         /// started, so it stays zero.
         /// </summary>
-        [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.GetAttackDrawPercentage))] private static class ArcherBowDraw { [HarmonyPostfix] private static void Postfix(Humanoid __instance, ref float __result) { if (__result <= 0f || !SE_KabochaFocus.Active(__instance) || !(__instance.GetCurrentWeapon() is { } w && w.m_shared?.m_skillType == Skills.SkillType.Bows && w.m_shared.m_attack.m_bowDraw)) return; __result = Mathf.Clamp01(__result * 1.45f); } }
+        [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.GetAttackDrawPercentage))] private static class ArcherBowDraw { [HarmonyPostfix] private static void Postfix(Humanoid __instance, ref float __result) { if (__result <= 0f || !SE_KabochaFocus.Active(__instance) || !(__instance.GetCurrentWeapon() is { } w && w.m_shared?.m_skillType == Skills.SkillType.Bows && w.m_shared.m_attack.m_bowDraw)) return; __result = Mathf.Clamp01(__result * SE_KabochaFocus.BowRate); } }
         /// <summary>
         /// The prefix records the action queue length. The postfix changes only the single action
         /// that this reload call appended, and it skips the call if the count grew by anything
         /// other than one. Reload time is divided by 1.25, so 2.0 s becomes 1.6 s. Zero, negative,
         /// infinite and NaN durations are left as they are.
         /// </summary>
-        [HarmonyPatch(typeof(Player), "QueueReloadAction")] private static class ArcherCrossbowReload { private static readonly FieldInfo Queue = AccessTools.Field(typeof(Player), "m_actionQueue"); [HarmonyPrefix] private static void Prefix(Player __instance, out int __state) => __state = ((System.Collections.IList)Queue.GetValue(__instance)).Count; [HarmonyPostfix] private static void Postfix(Player __instance, int __state) { if (!SE_KabochaFocus.Active(__instance)) return; var queue = (System.Collections.IList)Queue.GetValue(__instance); if (queue.Count != __state + 1) return; var action = queue[__state]; var type = action.GetType(); if (!(AccessTools.Field(type, "m_item").GetValue(action) is ItemDrop.ItemData item) || item.m_shared?.m_skillType != Skills.SkillType.Crossbows || !item.m_shared.m_attack.m_requiresReload) return; var duration = AccessTools.Field(type, "m_duration"); var value = (float)duration.GetValue(action); if (value > 0 && !float.IsInfinity(value) && !float.IsNaN(value)) duration.SetValue(action, value / 1.25f); } }
+        [HarmonyPatch(typeof(Player), "QueueReloadAction")] private static class ArcherCrossbowReload { private static readonly FieldInfo Queue = AccessTools.Field(typeof(Player), "m_actionQueue"); [HarmonyPrefix] private static void Prefix(Player __instance, out int __state) => __state = ((System.Collections.IList)Queue.GetValue(__instance)).Count; [HarmonyPostfix] private static void Postfix(Player __instance, int __state) { if (!SE_KabochaFocus.Active(__instance)) return; var queue = (System.Collections.IList)Queue.GetValue(__instance); if (queue.Count != __state + 1) return; var action = queue[__state]; var type = action.GetType(); if (!(AccessTools.Field(type, "m_item").GetValue(action) is ItemDrop.ItemData item) || item.m_shared?.m_skillType != Skills.SkillType.Crossbows || !item.m_shared.m_attack.m_requiresReload) return; var duration = AccessTools.Field(type, "m_duration"); var value = (float)duration.GetValue(action); if (value > 0 && !float.IsInfinity(value) && !float.IsNaN(value)) duration.SetValue(action, value / SE_KabochaFocus.ReloadRate); } }
         [HarmonyPatch(typeof(ZoneSystem), "SetupLocations")] private static class ElderVegetationSetup { private static void Postfix() { if (Instance) Instance.ApplyElderVegetation(); } }
         private static class BlackberryGeneration
         {
@@ -286,8 +286,8 @@ namespace MelbeVik
                 }
             }
             if (available.Count == 0) yield break;
-            var chosen = new List<Vector3>(5);
-            while (chosen.Count < 5 && available.Count > 0)
+            var chosen = new List<Vector3>(ElderShallowLimit);
+            while (chosen.Count < ElderShallowLimit && available.Count > 0)
             {
                 int bestIndex = 0; float best = -1;
                 if (chosen.Count > 0)
@@ -298,7 +298,7 @@ namespace MelbeVik
                         float nearest = chosen.Min(q => FlatSqrDistance(q, candidate));
                         if (nearest > best) { best = nearest; bestIndex = i; }
                     }
-                    if (best < 1.65f * 1.65f) yield break;
+                    if (best < ElderBushSeparation * ElderBushSeparation) yield break;
                 }
                 var site = available[bestIndex]; available.RemoveAt(bestIndex); chosen.Add(site); yield return site;
             }

@@ -134,8 +134,8 @@ namespace MelbeVik
                 recipe.m_resources[1].m_amount=10;
                 recipe.m_resources[2].m_amount=5;
             }
-            var steadfast=CreateBiomeMeadEffect<SE_CrookneckSteadfast>("MelbeVik_CrookneckSteadfast","Steadfast","MelbeVikSteadfastMead","SteadfastBottleIcon","Reduces stagger buildup, even while blocking. Does not reduce health damage.","Incoming stagger buildup","-20%");
-            var clear=CreateBiomeMeadEffect<SE_HoneynutClearMind>("MelbeVik_HoneynutClearMind","Clear Mind","MelbeVikClearMindMead","ClearMindBottleIcon","Spends less Eitr on casting, channeling, reloading and tools. Does not increase Eitr regeneration.","Eitr cost","-15%");
+            var steadfast=CreateBiomeMeadEffect<SE_CrookneckSteadfast>(SE_CrookneckSteadfast.EffectId,"Steadfast","MelbeVikSteadfastMead","SteadfastBottleIcon","Reduces stagger buildup, even while blocking. Does not reduce health damage.","Incoming stagger buildup","-20%");
+            var clear=CreateBiomeMeadEffect<SE_HoneynutClearMind>(SE_HoneynutClearMind.EffectId,"Clear Mind","MelbeVikClearMindMead","ClearMindBottleIcon","Spends less Eitr on casting, channeling, reloading and tools. Does not increase Eitr regeneration.","Eitr cost","-15%");
             ConfigureBiomeMead(steadfastMead,steadfast);ConfigureBiomeMead(clearMindMead,clear);
             LinkMeadTooltip(steadfastBase,steadfastMead);LinkMeadTooltip(clearMindBase,clearMindMead);
             AddBiomeMeadConversions(Native("fermenter").GetComponent<Fermenter>());
@@ -198,7 +198,7 @@ namespace MelbeVik
             // Centred and renamed so lookups of the attach child find the dish mesh.
             if(meshAttach){meshAttach.localPosition=Vector3.zero;meshAttach.name="attach";}
             FitBiomeDish(harvestCrown);
-            var effect=ScriptableObject.CreateInstance<SE_HarvestCrown>();effect.name="MelbeVik_HarvestCrownNourishment";
+            var effect=ScriptableObject.CreateInstance<SE_HarvestCrown>();effect.name=SE_HarvestCrown.EffectId;
             effect.m_name="Harvest nourishment";effect.m_category="MelbeVikHarvestCrown";effect.m_icon=OriginalArt.Icon("HarvestCrownIcon");
             // There is no timer. SyncHarvestCrown adds and removes this effect to follow the food.
             effect.m_ttl=0;effect.m_tooltip="While Four-Realm Harvest Crown is an active food: extra carrying capacity and improved native stamina regeneration. Ends on food expiry, replacement, vomiting or death. This icon mirrors your food, not an independent timed drink.";
@@ -330,7 +330,7 @@ namespace MelbeVik
         }
         void RegisterLatteBuff()
         {
-            var effect=ScriptableObject.CreateInstance<SE_PumpkinLatte>();effect.name="MelbeVik_CozyLatte";effect.m_name="Pumpkin spice latte";
+            var effect=ScriptableObject.CreateInstance<SE_PumpkinLatte>();effect.name=SE_PumpkinLatte.EffectId;effect.m_name="Pumpkin spice latte";
             effect.m_category="MelbeVikLatte";effect.m_icon=OriginalArt.Icon("PumpkinSpiceLatteIcon");
             // 600 seconds.
             effect.m_ttl=10*60;effect.m_tooltip=MeadEffectText(effect,"Gives a warm orange glow and slows your existing Rested timer. Does not grant or refill Rested.",new[]{("Rested drain","-25%")});

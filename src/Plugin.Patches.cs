@@ -131,7 +131,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // are. Running last lets other mods' changes be included before the 20% cut: 10
             // becomes 8.
             if (use <= 0f || float.IsInfinity(use) || !SE_CrookneckSteadfast.Active(___m_character)) return;
-            use *= 0.8f;
+            use *= SE_CrookneckSteadfast.StaggerMultiplier;
         }
     }
 
@@ -144,7 +144,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // Keep the unmodified item cost intact for tooltips and unrelated calculations;
             // lower only the required balance immediately before Valheim compares it.
             if (amount > 0f && !float.IsInfinity(amount) && SE_HoneynutClearMind.Active(__instance))
-                amount = Mathf.Max(0f, amount * 0.85f);
+                amount = Mathf.Max(0f, amount * SE_HoneynutClearMind.EitrMultiplier);
         }
     }
 
@@ -157,7 +157,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // Applies the same 0.85 factor as the HaveEitr check, so the amount checked and the
             // amount spent agree. For example, 20 eitr costs 17.
             if (v > 0f && !float.IsInfinity(v) && SE_HoneynutClearMind.Active(__instance))
-                v = Mathf.Max(0f, v * 0.85f);
+                v = Mathf.Max(0f, v * SE_HoneynutClearMind.EitrMultiplier);
         }
     }
 
@@ -431,7 +431,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // 0.02 removes an extra 0.005.
             if (dt <= 0f || __instance.IsDone() || !SE_PumpkinLatte.Active(___m_character)) return;
             __instance.SetDuration(__instance.GetDuration() -
-                dt * 0.25f);
+                dt * SE_PumpkinLatte.TimerSaving);
         }
     }
 
